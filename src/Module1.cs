@@ -124,11 +124,11 @@ internal partial class Module1
         return 0;
     }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _getFiberPtrId();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcr80.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void __security_init_cookie();
 
@@ -140,9 +140,10 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int reason);
 
-    [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void hn(string message, Exception innerException);
+    internal static void hn(string message, Exception innerException)
+    {
+        throw new Exception(message, innerException);
+    }
 
     [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -152,13 +153,18 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void ho();
 
-    [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void hp(Exception innerException, Exception nestedException);
+    internal static void hp(Exception innerException, Exception nestedException)
+    {
+        Exception exception = new Exception("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException);
+        exception.Data["NestedException"] = nestedException;
+        throw exception;
+    }
 
-    [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void hq(EventHandler handler);
+    internal static void hq(EventHandler handler)
+    {
+        AppDomain.CurrentDomain.DomainUnload += handler;
+        AppDomain.CurrentDomain.ProcessExit += handler;
+    }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
@@ -348,23 +354,23 @@ internal partial class Module1
     internal static unsafe j* ConstructHandle(j* handle)
     {
         IntPtr value = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
-        *(int*)handle = (int)value;
+        *(nint*)handle = value;
         return handle;
     }
 
     [DebuggerStepThrough]
     internal static unsafe void DestructHandle(j* handle)
     {
-        IntPtr value = new IntPtr(*(int*)handle);
+        IntPtr value = new IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Free();
-        *(int*)handle = 0;
+        *(nint*)handle = 0;
     }
 
     [DebuggerStepThrough]
     internal static unsafe j* SetHandleTarget(j* handle, string t)
     {
-        IntPtr value = new IntPtr(*(int*)handle);
+        IntPtr value = new IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Target = t;
         return handle;
@@ -372,7 +378,7 @@ internal partial class Module1
 
     internal static unsafe string GetHandleString(j* handle)
     {
-        IntPtr value = new IntPtr(*(int*)handle);
+        IntPtr value = new IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         return (string)gCHandle.Target;
     }
@@ -401,7 +407,7 @@ internal partial class Module1
         int result = 0;
         if (EnsureInitialized() == flag)
         {
-            IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             df = (delegate*<void>*)handle.ToPointer();
             de = df;
             dd = 32u;
@@ -416,7 +422,7 @@ internal partial class Module1
     {
         if (EnsureInitialized() == true)
         {
-            IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_app_domain = (delegate*<void>*)handle.ToPointer();
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32;
@@ -428,14 +434,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void ConstructRoot(e.o* root, object value)
     {
-        *(int*)root = 0;
+        *(nint*)root = 0;
         he(root, value);
     }
 
     [DebuggerStepThrough]
     internal static unsafe ValueType GetRootTarget(e.o* root)
     {
-        uint uIntValue = (uint)(*(int*)root);
+        nint uIntValue = *(nint*)root;
         if (uIntValue != 0)
         {
             IntPtr value = new IntPtr(uIntValue);
@@ -644,11 +650,11 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int atoi(sbyte* str);
 
-    [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr80.dll", EntryPoint = "strchr", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe sbyte* hs(sbyte* str, int ch);
 
-    [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr80.dll", EntryPoint = "strstr", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe sbyte* ht(sbyte* str, sbyte* subStr);
 

@@ -1,0 +1,180 @@
+// Module1's start-up and exit state, the exit lists and the module's type constructor.
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+    [FixedAddressValueType] internal static uint __native_dllmain_reason = uint.MaxValue;
+
+    [FixedAddressValueType] internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+    [FixedAddressValueType] internal static __enative_startup_state __native_startup_state;
+
+    [FixedAddressValueType] internal static bool cm;
+
+    [FixedAddressValueType] internal static bool cn;
+
+    [FixedAddressValueType] internal static bool co;
+
+    [FixedAddressValueType] internal static bool cx;
+
+    [FixedAddressValueType] internal static int cp;
+
+    [FixedAddressValueType] internal static unsafe delegate*<void>* df;
+
+    [FixedAddressValueType] internal static unsafe delegate*<void>* de;
+
+    [FixedAddressValueType] internal static uint dd;
+
+    static unsafe Module1()
+    {
+        e.LanguageSupport support;
+        ConstructLanguageSupport(&support);
+        try
+        {
+            Initialize(&support);
+        }
+        finally
+        {
+            DestructLanguageSupport(&support);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool fm()
+    {
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool fn()
+    {
+        return false;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void ge(e.LanguageSupport* support)
+    {
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (NeedsInitialization())
+        {
+            InitializeDefaultAppDomain(support);
+        }
+
+        SetHandleTarget((j*)support, "The C++ module failed to load during appdomain initialization.\n");
+        appDomainInitState = e.Progress.State.Started;
+        _initatexit_app_domain();
+        RegisterAppDomainExit();
+        appDomainInitState = e.Progress.State.Completed;
+        domainInitialized = 1;
+        InitializeUninitializer(support);
+    }
+
+    internal static void fq()
+    {
+        cn = true;
+        if (!cm)
+        {
+            processInitState = e.Progress.State.Started;
+            _initatexit_m();
+            processInitState = e.Progress.State.Completed;
+            cm = true;
+        }
+    }
+
+    internal static unsafe void gh()
+    {
+        if (NeedsUninitialization())
+        {
+            UninitializeDefaultDomain(null);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gs()
+    {
+        fixed (e.o* root = &moduleRoot)
+        {
+            return GetRootTarget(root) != null;
+        }
+    }
+
+    internal static unsafe void gr()
+    {
+        fixed (e.o* root = &moduleRoot)
+        {
+            ConstructRoot(root, new object());
+        }
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void he(e.o* root, object value)
+    {
+        if (*(nint*)root == 0)
+        {
+            *(nint*)root = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(value);
+        }
+        else
+        {
+            System.Runtime.InteropServices.GCHandle gCHandle = System.Runtime.InteropServices.GCHandle.FromIntPtr(*(nint*)root);
+            gCHandle.Target = value;
+        }
+    }
+
+    internal static unsafe void gw()
+    {
+        fixed (e.o* root = &moduleRoot)
+        {
+            DestructHandle((j*)root);
+        }
+    }
+
+    internal static unsafe int _atexit_m_appdomain(delegate*<void> func)
+    {
+        uint count = (uint)(__onexitend_app_domain - __onexitbegin_app_domain);
+        if (count >= __exit_list_size_app_domain)
+        {
+            uint size = __exit_list_size_app_domain * 2u;
+            IntPtr handle = Marshal.ReAllocHGlobal((IntPtr)__onexitbegin_app_domain, (IntPtr)(size * sizeof(delegate*<void>)));
+            __onexitbegin_app_domain = (delegate*<void>*)handle.ToPointer();
+            __onexitend_app_domain = __onexitbegin_app_domain + count;
+            __exit_list_size_app_domain = size;
+        }
+
+        *__onexitend_app_domain = func;
+        __onexitend_app_domain = __onexitend_app_domain + 1;
+        return 0;
+    }
+
+    internal static unsafe void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+        __exit_list_size_app_domain = 0;
+    }
+
+    internal static unsafe void _exit_callback()
+    {
+        RunExitList(ref df, ref de);
+        dd = 0;
+    }
+
+    internal static unsafe void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end)
+    {
+        delegate*<void>* first = begin;
+        delegate*<void>* last = end;
+        begin = null;
+        end = null;
+        if (first != null)
+        {
+            while (last > first)
+            {
+                last = last - 1;
+                (*last)();
+            }
+
+            Marshal.FreeHGlobal((IntPtr)first);
+        }
+    }
+}
