@@ -1002,7 +1002,7 @@ internal partial class Module1
             index++;
         } while (index < 9);
 
-        strncpy_s((sbyte*)stat + 16, 256u, info + 12, 256u);
+        strncpy_s((sbyte*)stat + 16, 256u, info + 14, 256u);
         *((sbyte*)stat + 292) = *(sbyte*)(info + 1);
         *((sbyte*)stat + 293) = *(sbyte*)(info + 1 + 9);
         *(double*)((byte*)pos + 32) = 90.0 - (double)(*(sbyte*)(info + 1 + 4) + ((*(sbyte*)(info + 1 + 1) * 91 + *(sbyte*)(info + 1 + 2)) * 91 + *(sbyte*)(info + 1 + 3)) * 91 - 25144152) / 380926.0;
@@ -1070,7 +1070,7 @@ internal partial class Module1
                     } while (i < datalen);
                 }
 
-                *(sbyte*)(datalen + temp) = 0;
+                *(sbyte*)(datalen - 1 + temp) = 0;
             }
         }
 

@@ -86,6 +86,7 @@ public unsafe class Module1Tests
         Assert.Equal(67.1, *(float*)(p + 48), 1);
         Assert.Equal(-1000000f, *(float*)(p + 56));
         Assert.Equal(new[] { (byte)'/', (byte)'>' }, new[] { s[292], s[293] });
+        Assert.Equal("Hello", Read(s + 16));
     }
 
     [Fact]
@@ -129,6 +130,7 @@ public unsafe class Module1Tests
     {
         sbyte* temp = Text("    ");
         Assert.Equal(1, Module1.extract_weather_item(Text("t072"), (sbyte)'t', 4, temp));
+        Assert.Equal("072", Read(temp));
         Assert.Equal(1, Module1.extract_weather_item(Text("b1.V"), (sbyte)'b', 4, temp));
         Assert.Equal(0, Module1.extract_weather_item(Text("t072"), (sbyte)'h', 4, temp));
         Assert.Equal(0, Module1.extract_weather_item(Text("t07x"), (sbyte)'t', 4, temp));
