@@ -795,7 +795,7 @@ internal partial class Module1
                         case 41:
                             if (0 == (found & 0x400) && digits != 0)
                             {
-                                *(int*)((byte*)wx + 60) = value + 1000;
+                                *(int*)((byte*)wx + 60) = value;
                                 found |= 1024;
                             }
 
@@ -851,7 +851,7 @@ internal partial class Module1
                         case 73:
                             if (0 == (found & 0x400) && digits != 0)
                             {
-                                *(int*)((byte*)wx + 60) = value;
+                                *(int*)((byte*)wx + 60) = value + 1000;
                                 found |= 1024;
                             }
 
@@ -903,7 +903,7 @@ internal partial class Module1
                 }
 
                 p = p + 1;
-            } while ((nuint)p < (nuint)end);
+            } while ((nuint)p <= (nuint)end);
         }
 
         return found;

@@ -27,7 +27,7 @@ public unsafe class Module1Tests
         Assert.Equal(new[] { 0.0254f, 0.0508f, 0.0762f }, new[] { *(float*)(w + 36), *(float*)(w + 40), *(float*)(w + 44) });
         Assert.Equal(50, *(int*)(w + 52));
         Assert.Equal(1009.0f, *(float*)(w + 56));
-        Assert.Equal(1123, *(int*)(w + 60));
+        Assert.Equal(123, *(int*)(w + 60));
         Assert.Equal(10, *(int*)(w + 64));
         Assert.Equal("N0CALL", Read(w));
     }
@@ -38,11 +38,11 @@ public unsafe class Module1Tests
         weather wx;
         Module1.init_weather(&wx, Text("N0CALL"));
         byte* w = (byte*)&wx;
-        Assert.Equal(0x609, Module1.parse_wx(&wx, Text("c180s010l456t-04t050 ")));
+        Assert.Equal(0x609, Module1.parse_wx(&wx, Text("c180s010t-04t050l456")));
         Assert.Equal(180, *(int*)(w + 16));
         Assert.Equal(-1, *(int*)(w + 20));
         Assert.Equal(16, *(int*)(w + 28));
-        Assert.Equal(456, *(int*)(w + 60));
+        Assert.Equal(1456, *(int*)(w + 60));
         Assert.Equal(-20, *(int*)(w + 32));
         Assert.Equal(1, Module1.parse_wx(null, Text("t050 ")));
         Assert.Equal(new[] { 1, -1 }, new[] { Module1.F_TO_C(33), Module1.F_TO_C(31) });
