@@ -3,30 +3,31 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
     [FixedAddressValueType] internal static int domainUninitialized;
 
-    [FixedAddressValueType] internal static e.Progress.State vtableInitState;
+    [FixedAddressValueType] internal static Progress.State vtableInitState;
 
     [FixedAddressValueType] internal static bool isDefaultDomain;
 
-    [FixedAddressValueType] internal static e.Progress.State nativeInitState;
+    [FixedAddressValueType] internal static Progress.State nativeInitState;
 
     [FixedAddressValueType] internal static int domainInitialized;
 
     [FixedAddressValueType] internal static uint __exit_list_size_app_domain;
 
-    [FixedAddressValueType] internal static e.Progress.State processInitState;
+    [FixedAddressValueType] internal static Progress.State processInitState;
 
-    [FixedAddressValueType] internal static e.Progress.State appDomainInitState;
+    [FixedAddressValueType] internal static Progress.State appDomainInitState;
 
     [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitbegin_app_domain;
 
     [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitend_app_domain;
 
-    [FixedAddressValueType] internal static e.o moduleRoot;
+    [FixedAddressValueType] internal static ModuleRoot moduleRoot;
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInDllMain()
@@ -140,27 +141,27 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int reason);
 
-    internal static void hn(string message, Exception innerException)
+    internal static void ThrowModuleLoadException(string message, Exception innerException)
     {
         throw new Exception(message, innerException);
     }
 
     [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void hn(string message);
+    public static extern void ThrowModuleLoadException(string message);
 
     [DllImport("DalroVia.Aprs.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ho();
 
-    internal static void hp(Exception innerException, Exception nestedException)
+    internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
         Exception exception = new Exception("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException);
         exception.Data["NestedException"] = nestedException;
         throw exception;
     }
 
-    internal static void hq(EventHandler handler)
+    internal static void RegisterModuleUninitializer(EventHandler handler)
     {
         AppDomain.CurrentDomain.DomainUnload += handler;
         AppDomain.CurrentDomain.ProcessExit += handler;
@@ -170,7 +171,7 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         int result;
-        if (fm() && !cm || fn() && !co && (int)__native_startup_state == 0)
+        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && (int)__native_startup_state == 0)
         {
             result = 1;
         }
@@ -185,7 +186,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return cn;
+        return enteredDefaultDomain;
     }
 
     internal static void ResetDomainInitialized()
@@ -205,35 +206,35 @@ internal partial class Module1
 
     internal static void ResetProcessInitState()
     {
-        processInitState = e.Progress.State.Wait;
+        processInitState = Progress.State.Wait;
     }
 
     internal static void ResetNativeInitState()
     {
-        nativeInitState = e.Progress.State.Wait;
+        nativeInitState = Progress.State.Wait;
     }
 
     internal static void ResetAppDomainInitState()
     {
-        appDomainInitState = e.Progress.State.Wait;
+        appDomainInitState = Progress.State.Wait;
     }
 
     internal static void ResetVtableInitState()
     {
-        vtableInitState = e.Progress.State.Wait;
+        vtableInitState = Progress.State.Wait;
     }
 
-    internal static unsafe void InitializeDefaultAppDomain(e.LanguageSupport* support)
+    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* support)
     {
-        SetHandleTarget((j*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        fq();
+        SetHandleTarget((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializePerProcess();
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void InitializeUninitializer(e.LanguageSupport* support)
+    internal static unsafe void InitializeUninitializer(LanguageSupport* support)
     {
-        SetHandleTarget((j*)support, "The C++ module failed to load during registration for the unload events.\n");
-        hq(new EventHandler(DomainUnload));
+        SetHandleTarget((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
 
     internal static void UninitializeAppDomain()
@@ -244,15 +245,15 @@ internal partial class Module1
     internal static unsafe int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        cm = false;
-        if (cx)
+        initializedPerProcess = false;
+        if (ownsNativeStartup)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cx = false;
+            ownsNativeStartup = false;
         }
 
-        co = false;
+        initializedNative = false;
         return 0;
     }
 
@@ -266,58 +267,58 @@ internal partial class Module1
     {
         if (domainInitialized != 0 && System.Threading.Interlocked.Exchange(ref domainUninitialized, 1) == 0)
         {
-            bool isLastDomain = System.Threading.Interlocked.Decrement(ref cp) == 0;
+            bool isLastDomain = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             _app_exit_callback();
             if (isLastDomain)
             {
-                gh();
+                UninitializeIfNeeded();
             }
         }
     }
 
     [DebuggerStepThrough]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    internal static unsafe void Cleanup(e.LanguageSupport* support, Exception innerException)
+    internal static unsafe void Cleanup(LanguageSupport* support, Exception innerException)
     {
         try
         {
-            bool isLastDomain = System.Threading.Interlocked.Decrement(ref cp) == 0;
+            bool isLastDomain = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             UninitializeAppDomain();
             if (isLastDomain)
             {
-                gh();
+                UninitializeIfNeeded();
             }
         }
         catch (Exception ex)
         {
-            hp(innerException, ex);
+            ThrowNestedModuleLoadException(innerException, ex);
         }
         catch
         {
-            hp(innerException, null);
+            ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
     [DebuggerStepThrough]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    internal static unsafe void Initialize(e.LanguageSupport* support)
+    internal static unsafe void Initialize(LanguageSupport* support)
     {
         bool counted = false;
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleTarget((j*)support, "The C++ module failed to load.\n");
+            SetHandleTarget((gcroot*)support, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref cp);
+                System.Threading.Interlocked.Increment(ref domainCount);
                 counted = true;
             }
 
-            ge(support);
+            InitializeDomain(support);
         }
         catch (Exception ex)
         {
@@ -326,7 +327,7 @@ internal partial class Module1
                 Cleanup(support, ex);
             }
 
-            hn(GetHandleString((j*)support), ex);
+            ThrowModuleLoadException(GetHandleString((gcroot*)support), ex);
         }
         catch
         {
@@ -335,23 +336,23 @@ internal partial class Module1
                 Cleanup(support, null);
             }
 
-            hn(GetHandleString((j*)support), null);
+            ThrowModuleLoadException(GetHandleString((gcroot*)support), null);
         }
     }
 
-    internal static unsafe e.LanguageSupport* ConstructLanguageSupport(e.LanguageSupport* support)
+    internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* support)
     {
-        ConstructHandle((j*)support);
+        ConstructHandle((gcroot*)support);
         return support;
     }
 
-    internal static unsafe void DestructLanguageSupport(e.LanguageSupport* support)
+    internal static unsafe void DestructLanguageSupport(LanguageSupport* support)
     {
-        DestructHandle((j*)support);
+        DestructHandle((gcroot*)support);
     }
 
     [DebuggerStepThrough]
-    internal static unsafe j* ConstructHandle(j* handle)
+    internal static unsafe gcroot* ConstructHandle(gcroot* handle)
     {
         IntPtr value = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         *(nint*)handle = value;
@@ -359,45 +360,45 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void DestructHandle(j* handle)
+    internal static unsafe void DestructHandle(gcroot* handle)
     {
         IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
-        gCHandle.Free();
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        gcHandle.Free();
         *(nint*)handle = 0;
     }
 
     [DebuggerStepThrough]
-    internal static unsafe j* SetHandleTarget(j* handle, string t)
+    internal static unsafe gcroot* SetHandleTarget(gcroot* handle, string target)
     {
         IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
-        gCHandle.Target = t;
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        gcHandle.Target = target;
         return handle;
     }
 
-    internal static unsafe string GetHandleString(j* handle)
+    internal static unsafe string GetHandleString(gcroot* handle)
     {
         IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
-        return (string)gCHandle.Target;
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        return (string)gcHandle.Target;
     }
 
     internal static unsafe void RegisterAppDomainExit()
     {
-        _atexit_m_appdomain(&gw);
+        _atexit_m_appdomain(&FreeModuleRoot);
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureInitialized()
     {
-        if (!gs())
+        if (!HasModuleRoot())
         {
-            gr();
+            CreateModuleRoot();
         }
 
-        return gs();
+        return HasModuleRoot();
     }
 
     [DebuggerStepThrough]
@@ -408,9 +409,9 @@ internal partial class Module1
         if (EnsureInitialized() == flag)
         {
             IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
-            df = (delegate*<void>*)handle.ToPointer();
-            de = df;
-            dd = 32u;
+            __onexitbegin_m = (delegate*<void>*)handle.ToPointer();
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
 
@@ -432,19 +433,19 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void ConstructRoot(e.o* root, object value)
+    internal static unsafe void ConstructRoot(ModuleRoot* root, object value)
     {
         *(nint*)root = 0;
-        he(root, value);
+        SetRootTarget(root, value);
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueType GetRootTarget(e.o* root)
+    internal static unsafe ValueType GetRootTarget(ModuleRoot* root)
     {
-        nint uIntValue = *(nint*)root;
-        if (uIntValue != 0)
+        nint handle = *(nint*)root;
+        if (handle != 0)
         {
-            IntPtr value = new IntPtr(uIntValue);
+            IntPtr value = new IntPtr(handle);
             return (ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(value);
         }
 
@@ -454,7 +455,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(e.ThisModule).Module.ModuleHandle;
+        return typeof(ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]
@@ -467,12 +468,12 @@ internal partial class Module1
 
     internal static unsafe sbyte* strchr(sbyte* _Str, int _Ch)
     {
-        return hs(_Str, _Ch);
+        return crt_strchr(_Str, _Ch);
     }
 
     internal static unsafe sbyte* strstr(sbyte* _Str, sbyte* _SubStr)
     {
-        return ht(_Str, _SubStr);
+        return crt_strstr(_Str, _SubStr);
     }
 
     internal static unsafe int gmtime_s(tm* _Tm, long* _Time)
@@ -510,7 +511,7 @@ internal partial class Module1
 
     [DllImport("msvcr80.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int strncpy_s(sbyte* destinatioin, uint destinationLength, sbyte* source, uint length);
+    public static extern unsafe int strncpy_s(sbyte* destination, uint destinationLength, sbyte* source, uint length);
 
     internal static double dm2dd(double dm)
     {
@@ -652,11 +653,11 @@ internal partial class Module1
 
     [DllImport("msvcr80.dll", EntryPoint = "strchr", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* hs(sbyte* str, int ch);
+    public static extern unsafe sbyte* crt_strchr(sbyte* str, int ch);
 
     [DllImport("msvcr80.dll", EntryPoint = "strstr", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* ht(sbyte* str, sbyte* subStr);
+    public static extern unsafe sbyte* crt_strstr(sbyte* str, sbyte* subStr);
 
     [DllImport("msvcr80.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]

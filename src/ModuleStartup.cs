@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -12,25 +13,25 @@ internal partial class Module1
 
     [FixedAddressValueType] internal static __enative_startup_state __native_startup_state;
 
-    [FixedAddressValueType] internal static bool cm;
+    [FixedAddressValueType] internal static bool initializedPerProcess;
 
-    [FixedAddressValueType] internal static bool cn;
+    [FixedAddressValueType] internal static bool enteredDefaultDomain;
 
-    [FixedAddressValueType] internal static bool co;
+    [FixedAddressValueType] internal static bool initializedNative;
 
-    [FixedAddressValueType] internal static bool cx;
+    [FixedAddressValueType] internal static bool ownsNativeStartup;
 
-    [FixedAddressValueType] internal static int cp;
+    [FixedAddressValueType] internal static int domainCount;
 
-    [FixedAddressValueType] internal static unsafe delegate*<void>* df;
+    [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitbegin_m;
 
-    [FixedAddressValueType] internal static unsafe delegate*<void>* de;
+    [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitend_m;
 
-    [FixedAddressValueType] internal static uint dd;
+    [FixedAddressValueType] internal static uint __exit_list_size;
 
     static unsafe Module1()
     {
-        e.LanguageSupport support;
+        LanguageSupport support;
         ConstructLanguageSupport(&support);
         try
         {
@@ -43,19 +44,19 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool fm()
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool fn()
+    internal static bool HasNative()
     {
         return false;
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void ge(e.LanguageSupport* support)
+    internal static unsafe void InitializeDomain(LanguageSupport* support)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (NeedsInitialization())
@@ -63,28 +64,28 @@ internal partial class Module1
             InitializeDefaultAppDomain(support);
         }
 
-        SetHandleTarget((j*)support, "The C++ module failed to load during appdomain initialization.\n");
-        appDomainInitState = e.Progress.State.Started;
+        SetHandleTarget((gcroot*)support, "The C++ module failed to load during appdomain initialization.\n");
+        appDomainInitState = Progress.State.Started;
         _initatexit_app_domain();
         RegisterAppDomainExit();
-        appDomainInitState = e.Progress.State.Completed;
+        appDomainInitState = Progress.State.Completed;
         domainInitialized = 1;
         InitializeUninitializer(support);
     }
 
-    internal static void fq()
+    internal static void InitializePerProcess()
     {
-        cn = true;
-        if (!cm)
+        enteredDefaultDomain = true;
+        if (!initializedPerProcess)
         {
-            processInitState = e.Progress.State.Started;
+            processInitState = Progress.State.Started;
             _initatexit_m();
-            processInitState = e.Progress.State.Completed;
-            cm = true;
+            processInitState = Progress.State.Completed;
+            initializedPerProcess = true;
         }
     }
 
-    internal static unsafe void gh()
+    internal static unsafe void UninitializeIfNeeded()
     {
         if (NeedsUninitialization())
         {
@@ -93,24 +94,24 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool gs()
+    internal static unsafe bool HasModuleRoot()
     {
-        fixed (e.o* root = &moduleRoot)
+        fixed (ModuleRoot* root = &moduleRoot)
         {
             return GetRootTarget(root) != null;
         }
     }
 
-    internal static unsafe void gr()
+    internal static unsafe void CreateModuleRoot()
     {
-        fixed (e.o* root = &moduleRoot)
+        fixed (ModuleRoot* root = &moduleRoot)
         {
             ConstructRoot(root, new object());
         }
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void he(e.o* root, object value)
+    internal static unsafe void SetRootTarget(ModuleRoot* root, object value)
     {
         if (*(nint*)root == 0)
         {
@@ -118,16 +119,16 @@ internal partial class Module1
         }
         else
         {
-            System.Runtime.InteropServices.GCHandle gCHandle = System.Runtime.InteropServices.GCHandle.FromIntPtr(*(nint*)root);
-            gCHandle.Target = value;
+            System.Runtime.InteropServices.GCHandle gcHandle = System.Runtime.InteropServices.GCHandle.FromIntPtr(*(nint*)root);
+            gcHandle.Target = value;
         }
     }
 
-    internal static unsafe void gw()
+    internal static unsafe void FreeModuleRoot()
     {
-        fixed (e.o* root = &moduleRoot)
+        fixed (ModuleRoot* root = &moduleRoot)
         {
-            DestructHandle((j*)root);
+            DestructHandle((gcroot*)root);
         }
     }
 
@@ -156,8 +157,8 @@ internal partial class Module1
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref df, ref de);
-        dd = 0;
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
+        __exit_list_size = 0;
     }
 
     internal static unsafe void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end)

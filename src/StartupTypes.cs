@@ -1,7 +1,7 @@
 // The C++ runtime's start-up types that Module1's start-up and exit code uses.
 using System.Runtime.InteropServices;
 
-namespace e
+namespace CrtImplementationDetails
 {
     internal class Progress
     {
@@ -14,7 +14,7 @@ namespace e
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct o
+    internal struct ModuleRoot
     {
     }
 
@@ -29,7 +29,7 @@ namespace e
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct j
+internal struct gcroot
 {
 }
 

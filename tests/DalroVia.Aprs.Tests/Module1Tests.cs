@@ -194,10 +194,10 @@ public unsafe class Module1Tests
         Assert.True(Module1.EnsureInitialized());
         Assert.True(Module1.IsSafeForManagedCode());
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.False(Module1.gs());
-        Assert.False(Module1.cm);
-        Assert.True(Module1.__onexitbegin_app_domain == null && Module1.df == null);
+        Assert.False(Module1.HasModuleRoot());
+        Assert.False(Module1.initializedPerProcess);
+        Assert.True(Module1.__onexitbegin_app_domain == null && Module1.__onexitbegin_m == null);
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.Equal(0, Module1.cp);
+        Assert.Equal(0, Module1.domainCount);
     }
 }
