@@ -32,91 +32,41 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInDllMain()
     {
-        int result;
-        if (__native_dllmain_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-
-        return (byte)result != 0;
+        return __native_dllmain_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInProcessAttach()
     {
-        return (byte)((__native_dllmain_reason == 1) ? 1 : 0) != 0;
+        return __native_dllmain_reason == 1;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInProcessDetach()
     {
-        return (byte)((__native_dllmain_reason == 0) ? 1 : 0) != 0;
+        return __native_dllmain_reason == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInVcclrit()
     {
-        int result;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-
-        return (byte)result != 0;
+        return __native_vcclrit_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {
-        int inDllMain;
         if (__native_dllmain_reason == uint.MaxValue)
         {
-            inDllMain = 0;
-        }
-        else
-        {
-            inDllMain = 1;
+            return true;
         }
 
-        if ((byte)inDllMain == 0)
+        if (__native_vcclrit_reason != uint.MaxValue)
         {
             return true;
         }
 
-        int inVcclrit;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            inVcclrit = 0;
-        }
-        else
-        {
-            inVcclrit = 1;
-        }
-
-        if ((byte)inVcclrit != 0)
-        {
-            return true;
-        }
-
-        int result;
-        if ((byte)((__native_dllmain_reason == 1) ? 1 : 0) == 0 && (byte)((__native_dllmain_reason == 0) ? 1 : 0) == 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        return (byte)result != 0;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     internal static unsafe int DoNothing(void* cookie)
@@ -170,17 +120,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        int result;
-        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && (int)__native_startup_state == 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        return (byte)result != 0;
+        return HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -354,16 +294,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe gcroot* ConstructHandle(gcroot* handle)
     {
-        IntPtr value = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
-        *(nint*)handle = value;
+        *(nint*)handle = (IntPtr)GCHandle.Alloc(null);
         return handle;
     }
 
     [DebuggerStepThrough]
     internal static unsafe void DestructHandle(gcroot* handle)
     {
-        IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        GCHandle gcHandle = GCHandle.FromIntPtr(*(nint*)handle);
         gcHandle.Free();
         *(nint*)handle = 0;
     }
@@ -371,16 +309,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe gcroot* SetHandleTarget(gcroot* handle, string target)
     {
-        IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        GCHandle gcHandle = GCHandle.FromIntPtr(*(nint*)handle);
         gcHandle.Target = target;
         return handle;
     }
 
     internal static unsafe string GetHandleString(gcroot* handle)
     {
-        IntPtr value = new IntPtr(*(nint*)handle);
-        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
+        GCHandle gcHandle = GCHandle.FromIntPtr(*(nint*)handle);
         return (string)gcHandle.Target;
     }
 
@@ -404,9 +340,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (EnsureInitialized() == flag)
+        if (EnsureInitialized())
         {
             IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_m = (delegate*<void>*)handle.ToPointer();
@@ -421,7 +356,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        if (EnsureInitialized() == true)
+        if (EnsureInitialized())
         {
             IntPtr handle = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_app_domain = (delegate*<void>*)handle.ToPointer();
@@ -445,8 +380,7 @@ internal partial class Module1
         nint handle = *(nint*)root;
         if (handle != 0)
         {
-            IntPtr value = new IntPtr(handle);
-            return (ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(value);
+            return GCHandle.FromIntPtr(handle);
         }
 
         return null;
@@ -533,7 +467,7 @@ internal partial class Module1
     internal static unsafe void substr(sbyte* dest, sbyte* src, int size)
     {
         strncpy_s(dest, (uint)(size + 1), src, (uint)size);
-        *(sbyte*)((nint)dest + size) = 0;
+        *(dest + size) = 0;
     }
 
     internal static unsafe sbyte* ltrim(sbyte* s)
@@ -719,7 +653,7 @@ internal partial class Module1
         int index = 0;
         do
         {
-            if (49 == *(sbyte*)(index + p))
+            if (49 == *(index + p))
             {
                 float d = PowInt(2f, bit);
                 *(int*)((byte*)telem + 36) = *(int*)((byte*)telem + 36) + (int)d;
@@ -788,7 +722,7 @@ internal partial class Module1
                         case 12:
                             if (0 == (found & 2) && digits != 0)
                             {
-                                *(int*)((byte*)wx + 20) = (int)((float)value * 1.609f);
+                                *(int*)((byte*)wx + 20) = (int)(value * 1.609f);
                                 found |= 2;
                             }
 
@@ -804,7 +738,7 @@ internal partial class Module1
                         case 45:
                             if (0 == (found & 0x40) && digits != 0)
                             {
-                                *(float*)((byte*)wx + 44) = (float)((double)value / 100.0 * 2.54f);
+                                *(float*)((byte*)wx + 44) = (float)(value / 100.0 * 2.54f);
                                 found |= 64;
                             }
 
@@ -820,7 +754,7 @@ internal partial class Module1
                         case 63:
                             if (0 == (found & 0x100) && digits != 0)
                             {
-                                *(float*)((byte*)wx + 56) = (float)value / 10f;
+                                *(float*)((byte*)wx + 56) = value / 10f;
                                 found |= 256;
                             }
 
@@ -836,7 +770,7 @@ internal partial class Module1
                         case 68:
                             if (0 == (found & 4) && digits != 0)
                             {
-                                *(int*)((byte*)wx + 24) = (int)((float)value * 1.609f);
+                                *(int*)((byte*)wx + 24) = (int)(value * 1.609f);
                                 found |= 4;
                             }
 
@@ -860,7 +794,7 @@ internal partial class Module1
                         case 77:
                             if (0 == (found & 0x20) && digits != 0)
                             {
-                                *(float*)((byte*)wx + 40) = (float)((double)value / 100.0 * 2.54f);
+                                *(float*)((byte*)wx + 40) = (float)(value / 100.0 * 2.54f);
                                 found |= 32;
                             }
 
@@ -868,7 +802,7 @@ internal partial class Module1
                         case 79:
                             if (0 == (found & 0x10) && digits != 0)
                             {
-                                *(float*)((byte*)wx + 36) = (float)((double)value / 100.0 * 2.54f);
+                                *(float*)((byte*)wx + 36) = (float)(value / 100.0 * 2.54f);
                                 found |= 16;
                             }
 
@@ -876,7 +810,7 @@ internal partial class Module1
                         case 80:
                             if (0 == (found & 0x200) && digits != 0)
                             {
-                                int speed = (int)((float)value * 1.609f);
+                                int speed = (int)(value * 1.609f);
                                 *(int*)((byte*)wx + 28) = speed;
                                 if (0 == *(int*)((byte*)wx + 20))
                                 {
@@ -987,7 +921,7 @@ internal partial class Module1
 
     internal static unsafe int extract_comp_position(position* pos, status* stat, sbyte* info, uint packet_id)
     {
-        sbyte courseByte = *(sbyte*)(info + 1 + 10);
+        sbyte courseByte = *(info + 1 + 10);
         int index = 1;
         do
         {
@@ -1004,20 +938,20 @@ internal partial class Module1
         } while (index < 9);
 
         strncpy_s((sbyte*)stat + 16, 256u, info + 14, 256u);
-        *((sbyte*)stat + 292) = *(sbyte*)(info + 1);
-        *((sbyte*)stat + 293) = *(sbyte*)(info + 1 + 9);
-        *(double*)((byte*)pos + 32) = 90.0 - (double)(*(sbyte*)(info + 1 + 4) + ((*(sbyte*)(info + 1 + 1) * 91 + *(sbyte*)(info + 1 + 2)) * 91 + *(sbyte*)(info + 1 + 3)) * 91 - 25144152) / 380926.0;
-        *(double*)((byte*)pos + 40) = (double)(*(sbyte*)(info + 1 + 8) + ((*(sbyte*)(info + 1 + 5) * 91 + *(sbyte*)(info + 1 + 6)) * 91 + *(sbyte*)(info + 1 + 7)) * 91 - 25144152) / 190463.0 - 180.0;
+        *((sbyte*)stat + 292) = *(info + 1);
+        *((sbyte*)stat + 293) = *(info + 1 + 9);
+        *(double*)((byte*)pos + 32) = 90.0 - (*(info + 1 + 4) + ((*(info + 1 + 1) * 91 + *(info + 1 + 2)) * 91 + *(info + 1 + 3)) * 91 - 25144152) / 380926.0;
+        *(double*)((byte*)pos + 40) = (*(info + 1 + 8) + ((*(info + 1 + 5) * 91 + *(info + 1 + 6)) * 91 + *(info + 1 + 7)) * 91 - 25144152) / 190463.0 - 180.0;
         if (32 != courseByte)
         {
-            if (16 == (sbyte)(*(sbyte*)(info + 1 + 12) & 0x18))
+            if (16 == (*(info + 1 + 12) & 0x18))
             {
-                *(float*)((byte*)pos + 56) = (float)PowInt(1.002, *(sbyte*)(info + 1 + 11) + (courseByte * 91) - 3036);
+                *(float*)((byte*)pos + 56) = (float)PowInt(1.002, *(info + 1 + 11) + (courseByte * 91) - 3036);
             }
             else if (courseByte >= 33 && courseByte <= 122)
             {
                 *(float*)((byte*)pos + 52) = (courseByte - 33) * 4;
-                *(float*)((byte*)pos + 48) = (float)((PowInt(1.08, *(sbyte*)(info + 1 + 11) - 33) - 1.0) * 1.853);
+                *(float*)((byte*)pos + 48) = (float)((PowInt(1.08, *(info + 1 + 11) - 33) - 1.0) * 1.853);
             }
         }
 
@@ -1056,9 +990,9 @@ internal partial class Module1
                 {
                     do
                     {
-                        if (isdigit(*(sbyte*)(i + data)) == 0)
+                        if (isdigit(*(i + data)) == 0)
                         {
-                            sbyte c = *(sbyte*)(i + data);
+                            sbyte c = *(i + data);
                             if (c != 46 && c != 86)
                             {
                                 found = 0;
@@ -1066,12 +1000,12 @@ internal partial class Module1
                             }
                         }
 
-                        *(sbyte*)(temp + i - 1) = *(sbyte*)(i + data);
+                        *(temp + i - 1) = *(i + data);
                         i++;
                     } while (i < datalen);
                 }
 
-                *(sbyte*)(datalen - 1 + temp) = 0;
+                *(datalen - 1 + temp) = 0;
             }
         }
 
@@ -1221,7 +1155,7 @@ internal partial class Module1
 
     internal static int F_TO_C(int f)
     {
-        double num = ((double)f - 32.0) * 0.5555555555555556;
+        double num = (f - 32.0) * 0.5555555555555556;
         if (num > 0.0)
         {
             return (int)(num + 0.5);

@@ -115,11 +115,11 @@ internal partial class Module1
     {
         if (*(nint*)root == 0)
         {
-            *(nint*)root = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(value);
+            *(nint*)root = (IntPtr)GCHandle.Alloc(value);
         }
         else
         {
-            System.Runtime.InteropServices.GCHandle gcHandle = System.Runtime.InteropServices.GCHandle.FromIntPtr(*(nint*)root);
+            GCHandle gcHandle = GCHandle.FromIntPtr(*(nint*)root);
             gcHandle.Target = value;
         }
     }
