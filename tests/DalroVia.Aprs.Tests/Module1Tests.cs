@@ -1,4 +1,4 @@
-// The jobs of Module1: each decoder and helper on input made here, and the module's start and exit.
+// Tests of Module1: each decoder and helper on input made here, and the module's start and exit.
 using System;
 using System.Runtime.InteropServices;
 using Xunit;
